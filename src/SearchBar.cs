@@ -3445,7 +3445,7 @@ namespace CraftSearch {
 
             // Requirement rows and the create button's state are refreshed every frame while idle,
             // so inventory changes show up.
-            if (this.craftControls && !this.craftInProgress && this.IsCraftTab()) {
+            if (Plugin.CraftQuantityEnabled && this.craftControls && !this.craftInProgress && this.IsCraftTab()) {
                 this.RefreshNativeRequirementSlots();
                 this.RefreshCustomCraftInteractability();
             }
