@@ -71,8 +71,6 @@ namespace BepInEx.Configuration {
         public bool Equals(ConfigDefinition other) => other is not null && Section == other.Section && Key == other.Key;
         public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
         public override int GetHashCode() => HashCode.Combine(Section, Key);
-        public static bool operator ==(ConfigDefinition a, ConfigDefinition b) => a is null ? b is null : a.Equals(b);
-        public static bool operator !=(ConfigDefinition a, ConfigDefinition b) => !(a == b);
         public override string ToString() => Section + "." + Key;
     }
 
@@ -120,9 +118,6 @@ namespace BepInEx.Configuration {
                 ConfigText.Log.LogWarning($"Config value of setting \"{Definition}\" could not be parsed and will be ignored: \"{value}\"");
             }
         }
-
-        /// <summary>Sets the value read from the file while binding, without events or saving.</summary>
-        internal abstract void LoadSerializedValue(string value);
     }
 
     /// <summary>A bound setting of type T.</summary>
@@ -155,7 +150,8 @@ namespace BepInEx.Configuration {
             set => Value = (T)value;
         }
 
-        internal override void LoadSerializedValue(string text) {
+        /// <summary>Sets the value read from the file while binding, without events or saving.</summary>
+        internal void LoadSerializedValue(string text) {
             if (ConfigText.TryRead(text, typeof(T), out object parsed)) {
                 value = (T)parsed;
             } else {
@@ -329,14 +325,10 @@ namespace BepInEx.Configuration {
 namespace BepInEx.Logging {
     [Flags]
     public enum LogLevel {
-        None = 0,
-        Fatal = 1,
         Error = 2,
         Warning = 4,
-        Message = 8,
         Info = 16,
-        Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug
+        Debug = 32
     }
 
     /// <summary>A named log source; every line goes to Console.Error, this stand-in's console.</summary>
@@ -346,10 +338,8 @@ namespace BepInEx.Logging {
         public string SourceName { get; }
 
         public void Log(LogLevel level, object data) => Console.Error.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }

@@ -13,9 +13,6 @@ namespace TMPro {
     public class TMP_FontAsset : ScriptableObject {
         private readonly HashSet<char> characters = new HashSet<char>();
 
-        public TMP_FontAsset() {
-        }
-
         public TMP_FontAsset(string characters) {
             this.characters.UnionWith(characters ?? string.Empty);
         }
@@ -50,8 +47,7 @@ namespace TMPro {
     }
 
     public enum TextAlignmentOptions {
-        TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight,
-        Midline, MidlineLeft, MidlineRight, Baseline, Capline,
+        TopLeft, Center,
     }
 
     public class TMP_Text : MaskableGraphic {
@@ -66,7 +62,6 @@ namespace TMPro {
         public float fontSize { get; set; } = 36f;
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public bool richText { get; set; } = true;
-        public bool enableWordWrapping { get; set; } = true;
     }
 
     public class TextMeshProUGUI : TMP_Text {
@@ -75,10 +70,10 @@ namespace TMPro {
     // Keys are handled once a frame in EngineLoop's input phase while the field is focused,
     // active and interactable: Backspace, then the typed characters, then Return/KeypadEnter.
     public class TMP_InputField : Selectable, IFrameInput, ISelectionListener {
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public enum LineType { SingleLine, MultiLineNewline }
 
         public enum ContentType {
-            Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom,
+            Standard, IntegerNumber,
         }
 
         public class OnChangeEvent : UnityEvent<string> {
@@ -136,11 +131,6 @@ namespace TMPro {
         public int selectionStringAnchorPosition {
             get => this.anchor;
             set => this.anchor = this.ClampPosition(value);
-        }
-
-        public int caretPosition {
-            get => this.stringPosition;
-            set => this.stringPosition = value;
         }
 
         // Focuses at once (Unity waits a frame) with the caret at the end of the text.

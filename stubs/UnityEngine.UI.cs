@@ -15,9 +15,6 @@ namespace UnityEngine.Events {
         public void AddListener(UnityAction call) =>
             this.listeners.Add(call ?? throw new ArgumentNullException(nameof(call)));
 
-        public void RemoveListener(UnityAction call) => this.listeners.RemoveAll(listener => listener == call);
-        public void RemoveAllListeners() => this.listeners.Clear();
-
         // Listeners added or removed while it runs take effect from the next Invoke.
         public void Invoke() {
             foreach (UnityAction listener in this.listeners.ToArray()) {
@@ -31,9 +28,6 @@ namespace UnityEngine.Events {
 
         public void AddListener(UnityAction<T0> call) =>
             this.listeners.Add(call ?? throw new ArgumentNullException(nameof(call)));
-
-        public void RemoveListener(UnityAction<T0> call) => this.listeners.RemoveAll(listener => listener == call);
-        public void RemoveAllListeners() => this.listeners.Clear();
 
         public void Invoke(T0 arg0) {
             foreach (UnityAction<T0> listener in this.listeners.ToArray()) {
@@ -134,18 +128,11 @@ namespace UnityEngine.UI {
     }
 
     public class Image : MaskableGraphic {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-
-        private float fill = 1f;
+        public enum Type { Simple }
 
         public Sprite sprite { get; set; }
         public Type type { get; set; } = Type.Simple;
         public bool preserveAspect { get; set; }
-
-        public float fillAmount {
-            get => this.fill;
-            set => this.fill = Mathf.Clamp01(value);
-        }
     }
 
     public struct ColorBlock {
@@ -169,22 +156,13 @@ namespace UnityEngine.UI {
     }
 
     public struct SpriteState {
-        public Sprite highlightedSprite { get; set; }
-        public Sprite pressedSprite { get; set; }
-        public Sprite selectedSprite { get; set; }
-        public Sprite disabledSprite { get; set; }
     }
 
     public class AnimationTriggers {
-        public string normalTrigger { get; set; } = "Normal";
-        public string highlightedTrigger { get; set; } = "Highlighted";
-        public string pressedTrigger { get; set; } = "Pressed";
-        public string selectedTrigger { get; set; } = "Selected";
-        public string disabledTrigger { get; set; } = "Disabled";
     }
 
     public struct Navigation {
-        public enum Mode { None, Horizontal, Vertical, Automatic, Explicit }
+        public enum Mode { Automatic }
 
         public Mode mode { get; set; }
 
@@ -192,7 +170,7 @@ namespace UnityEngine.UI {
     }
 
     public class Selectable : MonoBehaviour {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { ColorTint }
 
         public bool interactable { get; set; } = true;
         public Transition transition { get; set; } = Transition.ColorTint;
@@ -227,24 +205,10 @@ namespace UnityEngine.UI {
     }
 
     public class Scrollbar : Selectable {
-        private float valueField;
-        private float sizeField = 0.2f;
-
-        public float value {
-            get => this.valueField;
-            set => this.valueField = Mathf.Clamp01(value);
-        }
-
-        public float size {
-            get => this.sizeField;
-            set => this.sizeField = Mathf.Clamp01(value);
-        }
     }
 
     public class ScrollRect : MonoBehaviour {
         public RectTransform content { get; set; }
-        public RectTransform viewport { get; set; }
-        public Scrollbar verticalScrollbar { get; set; }
         public float verticalNormalizedPosition { get; set; } = 1f;
         public Vector2 velocity { get; set; }
 
@@ -256,8 +220,5 @@ namespace UnityEngine.UI {
 
     public class LayoutElement : MonoBehaviour {
         public bool ignoreLayout { get; set; }
-        public float preferredWidth { get; set; } = -1f;
-        public float preferredHeight { get; set; } = -1f;
-        public float minHeight { get; set; } = -1f;
     }
 }
