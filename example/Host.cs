@@ -733,10 +733,7 @@ namespace Example {
                 return null;
             }
 
-            Transform listRoot = RecipeListRootField?.GetValue(gui) as RectTransform;
-            if (!listRoot) {
-                listRoot = gui.transform.Find("Root/Crafting/RecipeList/ListRoot");
-            }
+            Transform listRoot = (RectTransform)RecipeListRootField.GetValue(gui);
             if (!listRoot || !listRoot.gameObject.activeInHierarchy) {
                 return null;
             }

@@ -83,11 +83,6 @@ namespace BepInEx.Configuration {
         public string Description { get; }
     }
 
-    /// <summary>Arguments of ConfigFile.SettingChanged.</summary>
-    public sealed class SettingChangedEventArgs : EventArgs {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-        public ConfigEntryBase ChangedSetting { get; }
-    }
 
     /// <summary>One bound setting, whatever its type.</summary>
     public abstract class ConfigEntryBase {
@@ -141,7 +136,6 @@ namespace BepInEx.Configuration {
                 this.value = value;
                 OwnerFile.Save();
                 SettingChanged?.Invoke(this, EventArgs.Empty);
-                OwnerFile.OnSettingChanged(this);
             }
         }
 
@@ -172,16 +166,13 @@ namespace BepInEx.Configuration {
             ConfigFilePath = Path.GetFullPath(configPath ?? throw new ArgumentNullException(nameof(configPath)));
             owner = ownerMetadata;
             if (File.Exists(ConfigFilePath)) {
-                Reload();
+                Load();
             } else if (saveOnInit) {
                 Save();
             }
         }
 
         public string ConfigFilePath { get; }
-
-        /// <summary>Raised after any bound setting's value changes.</summary>
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ICollection<ConfigDefinition> Keys => order.AsReadOnly();
 
@@ -208,8 +199,8 @@ namespace BepInEx.Configuration {
             return entry;
         }
 
-        /// <summary>Reads the file again: bound settings take its values (raising their events), other keys are kept for later binds.</summary>
-        public void Reload() {
+        /// <summary>Reads the file: bound settings take its values, other keys are kept for later binds.</summary>
+        private void Load() {
             string section = "";
             foreach (string raw in File.ReadAllLines(ConfigFilePath)) {
                 string line = raw.Trim();
@@ -283,7 +274,6 @@ namespace BepInEx.Configuration {
             }
         }
 
-        internal void OnSettingChanged(ConfigEntryBase entry) => SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
     }
 
     /// <summary>How setting values are written to and read from the file.</summary>
@@ -368,13 +358,7 @@ namespace BepInEx.Bootstrap {
         /// <summary>Loads every concrete [BepInPlugin] class in the assembly; returns the infos loaded.</summary>
         public static List<PluginInfo> LoadPlugins(Assembly assembly) {
             var loaded = new List<PluginInfo>();
-            Type[] types;
-            try {
-                types = assembly.GetTypes();
-            } catch (ReflectionTypeLoadException e) {
-                types = Array.FindAll(e.Types, t => t != null);
-            }
-            foreach (Type type in types) {
+            foreach (Type type in assembly.GetTypes()) {
                 BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
                 if (type.IsAbstract || metadata == null || !typeof(BaseUnityPlugin).IsAssignableFrom(type)) {
                     continue;
@@ -387,13 +371,8 @@ namespace BepInEx.Bootstrap {
                 var info = new PluginInfo { Metadata = metadata, Location = assembly.Location };
                 PluginInfos[metadata.GUID] = info;
                 Log.LogInfo($"Loading [{metadata.Name} {metadata.Version}]");
-                try {
-                    info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(type);
-                    loaded.Add(info);
-                } catch (Exception e) {
-                    PluginInfos.Remove(metadata.GUID);
-                    Log.LogError($"Error loading [{metadata.Name} {metadata.Version}]: {(e as TargetInvocationException)?.InnerException ?? e}");
-                }
+                info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(type);
+                loaded.Add(info);
             }
             return loaded;
         }
