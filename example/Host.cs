@@ -664,7 +664,7 @@ namespace Example {
         }
 
         /// <summary>
-        /// The first active Button under the screen, depth-first in sibling order, that the text
+        /// The first Button that the screen draws, depth-first in sibling order, that the text
         /// names: by object name, by the end of its path, by its label or by its tooltip. An exact
         /// match anywhere wins over one that differs only in case.
         /// </summary>
@@ -693,7 +693,7 @@ namespace Example {
             }
             for (int index = 0; index < gameObject.transform.childCount; index++) {
                 GameObject child = gameObject.transform.GetChild(index).gameObject;
-                if (child.activeSelf) {
+                if (child.activeSelf && !HiddenByGroup(child)) {
                     CollectButtons(child, path + "/" + child.name, buttons);
                 }
             }
