@@ -53,7 +53,8 @@ namespace CraftSearch {
 
         /// <summary>
         /// Every recipe the game lists is registered for the filters first; one that fails the
-        /// selected filter or the search text is left out of the list.
+        /// selected filter or the search text is left out of the list. The filters, shown only
+        /// with the bar, apply only while EnableCraftSearch is on too.
         /// </summary>
         [HarmonyPatch(typeof(InventoryGui), "AddRecipeToList")]
         private static class FilterRecipe {
@@ -64,7 +65,7 @@ namespace CraftSearch {
                 }
 
                 bar.RegisterRecipeType(recipe);
-                if (Plugin.EnableRecipeTypeFilters.Value && !bar.MatchesRecipeType(recipe)) {
+                if (Plugin.EnableCraftSearch.Value && Plugin.EnableRecipeTypeFilters.Value && !bar.MatchesRecipeType(recipe)) {
                     return false;
                 }
 

@@ -2884,8 +2884,10 @@ namespace CraftSearch {
             if (!showRecipeSearch && this.stationLayoutApplied) {
                 this.RestoreStationLayout();
             }
+            // Shown or hidden, the recipe list is rebuilt with or without the search and filters.
             if (this.root && this.root.activeSelf != showRecipeSearch) {
                 this.root.SetActive(showRecipeSearch);
+                this.craftDirty = true;
             }
             // While controls are dirty or no recipe is selected, visibility is left to
             // RefreshCraftControls.
@@ -3450,9 +3452,9 @@ namespace CraftSearch {
                 this.RefreshCustomCraftInteractability();
             }
 
-            // Applied only while a container is open. Otherwise chestDirty stays set until one
-            // opens.
-            if (this.chestDirty && this.gui.IsContainerOpen()) {
+            // Applied only while chest search is on and a container is open. Otherwise chestDirty
+            // stays set until both hold.
+            if (this.chestDirty && Plugin.EnableChestSearch.Value && this.gui.IsContainerOpen()) {
                 this.chestDirty = false;
                 ChestFilter.Apply(this.gui, this.ChestQuery);
                 this.lastChestQuery = this.ChestQuery ?? string.Empty;

@@ -142,11 +142,17 @@ namespace CraftSearch.Tests {
 
         // 8
         [Fact]
-        public void EnableSwitch_HidesItsPart() {
+        public void EnableSwitch_HidesItsPartAndItsEffect() {
             Host host = Start("open chest", "set EnableChestSort false");
 
             Assert.StartsWith("nothing named", host.Run("screen SearchBarPlusChestSort"));
             Assert.Equal("", Field(host, "ChestSearch"));
+
+            // Switched off while in use: no dimmed chest item, and the whole recipe list, filter and text aside.
+            Run(host, "focus chest", "type wood", "click Armor", "focus craft", "type helmet",
+                "set EnableChestSearch false", "set EnableCraftSearch false");
+            Assert.DoesNotContain("#", host.Run("screen ContainerGrid"));
+            Assert.Equal(AllRecipes, Recipes(host));
         }
 
         [Fact]
