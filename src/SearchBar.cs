@@ -2818,7 +2818,9 @@ namespace CraftSearch {
             rootRect.anchorMin = new Vector2(rootRect.anchorMin.x, rootRect.anchorMax.y);
             rootRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, 34f);
             rootRect.pivot = new Vector2(0.5f, 1f);
-            // The edge is read before this call's offset change below.
+            // The edge is read at the game's own offset, so a repeated call places the bar where the
+            // first did.
+            this.scroll.offsetMax = this.originalMax;
             this.scroll.GetWorldCorners(this.recipeListCorners);
             rootRect.position = (this.recipeListCorners[1] + this.recipeListCorners[2]) * 0.5f;
             // Computed from the original offset, so repeated calls never shrink the list by more

@@ -202,6 +202,12 @@ namespace CraftSearch.Tests {
 
             Assert.Equal(new[] { "Suchen..." }, Texts(host, "SearchBarPlus", "Placeholder"));
             Assert.Equal(new[] { "Herstellen" }, Texts(host, "Create", "Label"));
+
+            // Laid out again while open, the bar still sits above the recipe list, not on it.
+            Vector3[] bar = new Vector3[4], list = new Vector3[4];
+            RectOf(host, "SearchBarPlus").GetWorldCorners(bar);
+            RectOf(host, "RecipeList").GetWorldCorners(list);
+            Assert.True(bar[0].y >= list[1].y, $"bar bottom {bar[0].y} below list top {list[1].y}");
         }
 
         // 11
@@ -286,6 +292,9 @@ namespace CraftSearch.Tests {
         /// <summary>The text of an input field, shown or not.</summary>
         private static string InputText(Host host, string name) =>
             host.Gui.GetComponentsInChildren<TMPro.TMP_InputField>(true).Single(field => field.name == name).text;
+
+        private static RectTransform RectOf(Host host, string name) =>
+            host.Gui.GetComponentsInChildren<RectTransform>(true).Single(rect => rect.name == name);
 
         private static void SetQuantity(Host host, int quantity) =>
             Run(host, "focus quantity", "press Backspace", "type " + quantity, "press Enter");
