@@ -2982,9 +2982,9 @@ namespace CraftSearch {
             Vector3 bottom = nameRect.TransformPoint(new Vector3(nameRect.rect.center.x, nameRect.rect.yMin, 0f));
             RectTransform rect = (RectTransform)this.chestRoot.transform;
             rect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, 26f);
-            // The center sits half a height below the name's bottom edge, less 2, so a 26-tall bar
-            // overlaps the name by 2.
-            rect.position = bottom + Vector3.down * (rect.rect.height * 0.5f - 2f);
+            // The pivot is the top edge; it sits 2 above the name's bottom edge, so the bar overlaps
+            // the name by 2.
+            rect.position = bottom + Vector3.up * 2f;
             // At least 160 wide, otherwise 80% of the container width.
             rect.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal,
                 Mathf.Max(160f, this.containerRoot.rect.width * 0.8f));
