@@ -196,7 +196,7 @@ namespace CraftSearch {
         /// Scratch buffer for GetWorldCorners. It is reused for the recipe list, the chest grid and
         /// the chest search bar, so it is only valid right after each fill.
         /// </summary>
-        private readonly Vector3[] recipeListCorners = new Vector3[4];
+        private readonly Vector3[] scratchCorners = new Vector3[4];
         private static readonly Vector3[] SharedCorners = new Vector3[4];
         private bool craftDirty;
         private bool chestDirty;
@@ -2821,8 +2821,8 @@ namespace CraftSearch {
             // The edge is read at the game's own offset, so a repeated call places the bar where the
             // first did.
             this.scroll.offsetMax = this.originalMax;
-            this.scroll.GetWorldCorners(this.recipeListCorners);
-            rootRect.position = (this.recipeListCorners[1] + this.recipeListCorners[2]) * 0.5f;
+            this.scroll.GetWorldCorners(this.scratchCorners);
+            rootRect.position = (this.scratchCorners[1] + this.scratchCorners[2]) * 0.5f;
             // Computed from the original offset, so repeated calls never shrink the list by more
             // than 40.
             this.scroll.offsetMax = this.originalMax - new Vector2(0f, 40f);
@@ -3003,14 +3003,14 @@ namespace CraftSearch {
                 if (!this.chestGridPositionCaptured) {
                     this.chestGridBasePosition = this.chestGridRect.anchoredPosition;
                     this.chestGridBaseSize = this.chestGridRect.sizeDelta;
-                    this.chestGridRect.GetWorldCorners(this.recipeListCorners);
-                    this.chestGridBaseBottom = this.recipeListCorners[0];
-                    this.chestGridBaseTop = this.recipeListCorners[1];
+                    this.chestGridRect.GetWorldCorners(this.scratchCorners);
+                    this.chestGridBaseBottom = this.scratchCorners[0];
+                    this.chestGridBaseTop = this.scratchCorners[1];
                     this.chestGridPositionCaptured = true;
                 }
 
-                ((RectTransform)this.chestRoot.transform).GetWorldCorners(this.recipeListCorners);
-                float chestBottom = Mathf.Min(this.recipeListCorners[0].y, this.recipeListCorners[3].y);
+                ((RectTransform)this.chestRoot.transform).GetWorldCorners(this.scratchCorners);
+                float chestBottom = Mathf.Min(this.scratchCorners[0].y, this.scratchCorners[3].y);
                 // The grid only ever loses height at the top; it never grows above its original
                 // top.
                 float gridTop = Mathf.Min(this.chestGridBaseTop.y, chestBottom - ChestSearchGap);
