@@ -3435,8 +3435,8 @@ namespace CraftSearch {
             // top, and marks the craft row for rebuild.
             if (this.craftDirty) {
                 this.craftDirty = false;
-                if (SearchBar.Refresh != null) {
-                    SearchBar.Refresh.Invoke(this.gui, new object[] { false });
+                if (Refresh != null) {
+                    Refresh.Invoke(this.gui, new object[] { false });
                 }
                 this.ResetRecipeScroll();
                 this.recipeScrollResetPending = false;
