@@ -3009,7 +3009,7 @@ namespace CraftSearch {
                     this.chestGridPositionCaptured = true;
                 }
 
-                ((RectTransform)this.chestRoot.transform).GetWorldCorners(this.scratchCorners);
+                rect.GetWorldCorners(this.scratchCorners);
                 float chestBottom = Mathf.Min(this.scratchCorners[0].y, this.scratchCorners[3].y);
                 // The grid only ever loses height at the top; it never grows above its original
                 // top.
@@ -3678,7 +3678,7 @@ namespace CraftSearch {
                 if (!name) {
                     return;
                 }
-                Vector3 nameCenter = name.rectTransform.TransformPoint((Vector3)name.rectTransform.rect.center);
+                Vector3 nameCenter = name.rectTransform.TransformPoint(name.rectTransform.rect.center);
                 Vector3 offset = this.containerRoot.TransformVector(new Vector3(this.containerRoot.rect.width * 0.28f, 0f, 0f));
                 buttonRect.position = nameCenter + offset;
             }
